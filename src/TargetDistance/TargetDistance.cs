@@ -77,7 +77,7 @@ namespace Pritatro.TargetDistance
                 tg.Assimilate();
             }
 
-            return Result.Failed;
+            return Result.Succeeded;
         }
     }
 }
