@@ -511,7 +511,7 @@ namespace Pritatro
                             {
                                 // The arc is rebuilt through its start, middle and end points at Z
                                 // = 0 so it lies in the same plane as the sight lines.
-                                circleArc = Arc.Create(changePointZ(testArc0.Evaluate(0, true), 0), changePointZ(testArc0.Evaluate(0.5, true), 0), changePointZ(testArc0.Evaluate(1, true), 0));
+                                circleArc = Arc.Create(changePointZ(testArc0.Evaluate(0, true), 0), changePointZ(testArc0.Evaluate(1, true), 0), changePointZ(testArc0.Evaluate(0.5, true), 0));
                                 // The unbound line is tried first; the bound camera-to-centre
                                 // segment is only tried when that gives no intersection.
                                 unboundLine.Intersect(circleArc, out var sa);
