@@ -71,17 +71,12 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new PredicateFilter(e => !(e is ElementType)));
-        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new PredicateFilter(e => e is ElementType));
 
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
             filters.Add(filter);
             return this;
         }
-
-        public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public Element FirstElement() => this.FirstOrDefault();
 
         public IEnumerator<Element> GetEnumerator() =>
             doc.elements.OrderBy(p => p.Key).Select(p => p.Value).Where(e => filters.All(f => f.Passes(e))).ToList().GetEnumerator();

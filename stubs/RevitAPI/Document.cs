@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; }
         public string PathName { get; }
-        public string Title => Path.GetFileNameWithoutExtension(PathName);
         public View ActiveView { get; internal set; }
         public bool IsModifiable => openTransaction != null || loading;
         public bool IsLinked => false;
@@ -78,8 +77,7 @@ namespace Autodesk.Revit.DB
                 File.WriteAllBytes(options.FilePath.Replace(".jpg", "") + ImageExportOptions.GetFileName(this, id) + ".jpg", new byte[0]);
         }
 
-        public bool Close() => Close(false);
-        public bool Close(bool saveModified) => true;
+        public bool Close() => true;
 
         internal T Add<T>(T e, int id = 0) where T : Element
         {
@@ -118,8 +116,6 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { doc = document; Name = name; }
 
         public string Name { get; }
-        public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status == TransactionStatus.Started;
 
         public TransactionStatus Start()
         {

@@ -73,8 +73,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; }
         public ElementId Id { get; }
-        public bool IsShared => guid.HasValue;
-        public bool HasValue => value != null;
 
         public Guid GUID => guid ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
 
@@ -82,7 +80,6 @@ namespace Autodesk.Revit.DB
         public int AsInteger() => StorageType == StorageType.Integer ? Convert.ToInt32(value ?? 0) : 0;
         public string AsString() => StorageType == StorageType.String ? value as string : null;
         public ElementId AsElementId() => StorageType == StorageType.ElementId ? value as ElementId ?? ElementId.InvalidElementId : null;
-        public string AsValueString() => value?.ToString();
 
         public bool Set(double v) => SetValue(StorageType.Double, v);
         public bool Set(int v) => SetValue(StorageType.Integer, v);
@@ -245,7 +242,6 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : ElementType
     {
         public Family Family { get; internal set; }
-        public string FamilyName => Family.Name;
         public bool IsActive { get; private set; }
 
         public void Activate()
@@ -303,7 +299,6 @@ namespace Autodesk.Revit.DB
 
         public override ElementId GetTypeId() => typeId;
         public IList<CurveLoop> GetBoundaries() => boundaries;
-        public ElementId OwnerViewId { get; private set; }
 
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
@@ -311,7 +306,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("typeId is not a filled region type.");
             if (boundaries == null || boundaries.Count == 0 || boundaries.Any(l => l == null || !l.Any() || !l.First().GetEndPoint(0).IsAlmostEqualTo(l.Last().GetEndPoint(1))))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries are not closed loops.");
-            var r = new FilledRegion { typeId = typeId, boundaries = boundaries, OwnerViewId = viewId, Category = Category.Of(BuiltInCategory.OST_DetailComponents) };
+            var r = new FilledRegion { typeId = typeId, boundaries = boundaries, Category = Category.Of(BuiltInCategory.OST_DetailComponents) };
             document.Add(r);
             r.Name = "Filled region";
             r.AddParameter("Comments", StorageType.String, null, (int)BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
@@ -321,10 +316,7 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        public Plane GetPlane() => plane;
-        Plane plane;
-
-        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { plane = plane });
+        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane());
     }
 
     public class ModelCurve : Element

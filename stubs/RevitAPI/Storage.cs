@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         internal readonly Field field;
         internal FieldBuilder(Field field) { this.field = field; }
-        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     /// <summary>A registered set of named, typed fields; schemas live for the session, found by GUID.</summary>
@@ -29,7 +28,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string SchemaName { get; internal set; }
 
         public static Schema Lookup(Guid guid) => registry.TryGetValue(guid, out Schema s) ? s : null;
-        public IList<Field> ListFields() => fields.ToList();
         public Field GetField(string fieldName) => fields.FirstOrDefault(f => f.FieldName == fieldName);
     }
 
@@ -73,7 +71,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Entity() { }
         public Entity(Schema schema) { Schema = schema; }
-        public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
 
         public Schema Schema { get; }
         public bool IsValid() => Schema != null;

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.UI
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
@@ -159,8 +158,6 @@ namespace Autodesk.Revit.UI
             tabs[tabName].Add(panel);
             return panel;
         }
-
-        internal void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
     }
 
     public class RibbonItemData

@@ -86,8 +86,6 @@ namespace Autodesk.Revit.DB
             schedule.Document.Changed(schedule);
             fields.Add(field);
         }
-
-        public int GetFieldCount() => fields.Count;
     }
 
     public class ViewSchedule : View
