@@ -19,7 +19,7 @@ namespace Pritatro
 
         public void Execute(UIApplication app)
         {
-            if (string.IsNullOrEmpty(PackagePath) || !File.Exists(PackagePath))
+            if (!File.Exists(PackagePath))
             {
                 TaskDialog.Show("Update", "The update could not be downloaded: there is no package at " + PackagePath);
                 return;

@@ -19,13 +19,11 @@ namespace ClipperLib
         public bool Equals(IntPoint other) => X == other.X && Y == other.Y;
         public override bool Equals(object obj) => obj is IntPoint p && Equals(p);
         public override int GetHashCode() => unchecked(X.GetHashCode() * 397 ^ Y.GetHashCode());
-        public static bool operator ==(IntPoint a, IntPoint b) => a.Equals(b);
-        public static bool operator !=(IntPoint a, IntPoint b) => !a.Equals(b);
     }
 
     public enum PolyType { ptSubject, ptClip }
 
-    public enum ClipType { ctIntersection, ctUnion, ctDifference, ctXor }
+    public enum ClipType { ctIntersection, ctUnion, ctDifference }
 
     public class PolyNode
     {
@@ -66,8 +64,7 @@ namespace ClipperLib
             {
                 ClipType.ctIntersection => Clipper2Lib.ClipType.Intersection,
                 ClipType.ctUnion => Clipper2Lib.ClipType.Union,
-                ClipType.ctDifference => Clipper2Lib.ClipType.Difference,
-                _ => Clipper2Lib.ClipType.Xor,
+                _ => Clipper2Lib.ClipType.Difference,
             };
             bool ok = clipper.Execute(type, FillRule.EvenOdd, tree);
             polytree.Contour.Clear();

@@ -25,7 +25,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(string modelPathName)
         {
             XElement root = XDocument.Load(modelPathName).Root;
-            var doc = new Document(this, modelPathName) { loading = true };
+            var doc = new Document(this) { loading = true };
             var wallTypes = new Dictionary<bool, WallType>();
             foreach (XElement x in root.Elements("level"))
                 doc.Add(new Level { Name = (string)x.Attribute("name"), Elevation = Num(x, "elevation") }, Id(x));
@@ -66,7 +66,7 @@ namespace Autodesk.Revit.ApplicationServices
                 var fi = new FamilyInstance
                 {
                     Symbol = (FamilySymbol)doc.GetElement(new ElementId((int)x.Attribute("type"))),
-                    Location = new LocationPoint(Pt(x, "point", 0), 0),
+                    Location = new LocationPoint(Pt(x, "point", 0)),
                     FacingOrientation = x.Attribute("facing") == null ? XYZ.BasisY : Pt(x, "facing", 0)
                 };
                 doc.Add(fi, Id(x));

@@ -20,10 +20,9 @@ namespace Autodesk.Revit.DB
 
         internal Autodesk.Revit.UI.UIDocument uiDocument() => ui ?? (ui = new Autodesk.Revit.UI.UIDocument(this));
 
-        internal Document(Application app, string path)
+        internal Document(Application app)
         {
             Application = app;
-            PathName = path ?? "";
             loading = true;
             ActiveView = Add(new ViewPlan { Name = "Level 1" });
             Add(new ViewFamilyType { Name = "3D View", ViewFamily = ViewFamily.ThreeDimensional });
@@ -33,7 +32,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Application Application { get; }
-        public string PathName { get; }
         public View ActiveView { get; internal set; }
         public bool IsModifiable => openTransaction != null || loading;
         public bool IsLinked => false;

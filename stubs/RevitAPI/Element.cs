@@ -8,14 +8,13 @@ namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Walls = -2000011, OST_Floors = -2000032, OST_Roofs = -2000035, OST_Ceilings = -2000038,
         OST_Columns = -2000100, OST_Stairs = -2000120, OST_GenericModel = -2000151, OST_Ramps = -2000180,
         OST_Views = -2000279, OST_StructuralColumns = -2001330, OST_DetailComponents = -2002000,
-        OST_Lines = -2000051, OST_SecurityDevices = -2008079, OST_Schedules = -2000573
+        OST_SecurityDevices = -2008079, OST_Schedules = -2000573
     }
 
-    public enum BuiltInParameter { INVALID = -1, ALL_MODEL_MANUFACTURER = -1002002, ALL_MODEL_INSTANCE_COMMENTS = -1010106 }
+    public enum BuiltInParameter { ALL_MODEL_MANUFACTURER = -1002002, ALL_MODEL_INSTANCE_COMMENTS = -1010106 }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
@@ -23,7 +22,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId(int id) { IntegerValue = id; }
         public ElementId(BuiltInCategory category) : this((int)category) { }
-        public ElementId(BuiltInParameter parameter) : this((int)parameter) { }
 
         public int IntegerValue { get; }
         public static ElementId InvalidElementId => new ElementId(-1);
@@ -39,10 +37,9 @@ namespace Autodesk.Revit.DB
     public class Category
     {
         public ElementId Id { get; private set; }
-        public string Name { get; private set; }
 
         internal static Category Of(BuiltInCategory bic) =>
-            new Category { Id = new ElementId(bic), Name = bic.ToString().Replace("OST_", "") };
+            new Category { Id = new ElementId(bic) };
     }
 
     public class Definition
@@ -103,9 +100,8 @@ namespace Autodesk.Revit.DB
 
     public class LocationPoint : Location
     {
-        internal LocationPoint(XYZ point, double rotation) { Point = point; Rotation = rotation; }
+        internal LocationPoint(XYZ point) { Point = point; }
         public XYZ Point { get; }
-        public double Rotation { get; }
     }
 
     public class LocationCurve : Location

@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
 
     public class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -63,13 +62,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Equal within tolerance, relative to the larger length when that exceeds 1.</summary>
         public bool IsAlmostEqualTo(XYZ source, double tolerance) =>
             DistanceTo(source) <= tolerance * Math.Max(1, Math.Max(GetLength(), source.GetLength()));
-
-        public static XYZ operator +(XYZ left, XYZ right) => left.Add(right);
-        public static XYZ operator -(XYZ left, XYZ right) => left.Subtract(right);
-        public static XYZ operator -(XYZ source) => source.Negate();
-        public static XYZ operator *(XYZ left, double value) => left.Multiply(value);
-        public static XYZ operator *(double value, XYZ right) => right.Multiply(value);
-        public static XYZ operator /(XYZ left, double value) => left.Divide(value);
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", X, Y, Z);
@@ -111,10 +103,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ OfVector(XYZ vec) => BasisX.Multiply(vec.X).Add(BasisY.Multiply(vec.Y)).Add(BasisZ.Multiply(vec.Z));
         public XYZ OfPoint(XYZ point) => Origin.Add(OfVector(point));
-
-        /// <summary>This transform applied after the right one.</summary>
-        public Transform Multiply(Transform right) =>
-            new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
 
         public Transform Inverse
         {

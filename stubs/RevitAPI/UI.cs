@@ -75,7 +75,7 @@ namespace Autodesk.Revit.UI
                 using (var t = new Transaction(Document, "Place"))
                 {
                     t.Start();
-                    var fi = new FamilyInstance { Symbol = familySymbol, Location = new LocationPoint(point, 0) };
+                    var fi = new FamilyInstance { Symbol = familySymbol, Location = new LocationPoint(point) };
                     Document.Add(fi);
                     t.Commit();
                 }
