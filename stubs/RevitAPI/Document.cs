@@ -81,6 +81,7 @@ namespace Autodesk.Revit.DB
         {
             CheckModifiable();
             if (id == 0) id = nextId;
+            else if (elements.TryGetValue(id, out Element held)) Add(held); // a model file keeps its ids; what held one moves on
             nextId = Math.Max(nextId, id + 1);
             e.Id = new ElementId(id);
             e.Document = this;
