@@ -62,13 +62,17 @@ namespace Pritatro
                     }
 
                     Solid firstSolid = SafeBooleanOperation(one.Item2, two.Item2, BooleanOperationsType.Intersect);
+                    if (firstSolid == null)
+                    {
+                        continue;
+                    }
                     if (outSolid == null)
                     {
                         outSolid = firstSolid;
                     }
                     else
                     {
-                        outSolid = SafeBooleanOperation(firstSolid, outSolid, BooleanOperationsType.Union);
+                        outSolid = SafeBooleanOperation(firstSolid, outSolid, BooleanOperationsType.Union) ?? outSolid;
                     }
                 }
                 
@@ -260,6 +264,7 @@ namespace Pritatro
                             }
                         }
                     }
+                    tr.Commit();
                     return null;
                 }
                 tr.Commit();
@@ -470,6 +475,7 @@ namespace Pritatro
         {
             Document doc = level.Document;
             Face down = getDownFace(GetSolids(e.get_Geometry(new Options())), transform);
+            Transform linkTransform = transform;
             bool isLinked = false;
             // The down face already carries the link transform from getDownFace at 409. Clearing
             // it for linked elements stops GetNegativeShapeFromPoint applying it a second time.
@@ -494,7 +500,7 @@ namespace Pritatro
             // removes the region between that arc and its chord.
             if (e is Wall w && w.Location is LocationCurve lc && lc.Curve is Arc arc)
             {
-                XYZ center = arc.Center;
+                XYZ center = linkTransform == null ? arc.Center : linkTransform.OfPoint(arc.Center);
                 XYZ start = changePointZ(pt, 0);
                 Line unboundLine = Line.CreateUnbound(start, changePointZ(center, 0));
                 Line boundLine = Line.CreateBound(start, changePointZ(center, 0));
@@ -536,7 +542,7 @@ namespace Pritatro
                 }
                 if (testArc != null)
                 {
-                    if (boundLine.Intersect(circleArc) == SetComparisonResult.Overlap)
+                    if (boundLine.Intersect(testArc) == SetComparisonResult.Overlap)
                     {
                         CurveLoop negativeShape = new CurveLoop();
                         negativeShape.Append(testArc);

@@ -180,7 +180,7 @@ namespace Pritatro
             // Without the registry key or its value, the dialog shows the default version 0.0.
             System.Version myVersion = new System.Version();
             // Reads the 32-bit registry view under the local machine hive.
-            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Meldevan Technologies LLC\\Pritatro Revit Addin");
+            using Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Meldevan Technologies LLC\\Pritatro Revit Addin");
 
             // Add in version number check
             if(rk != null) {

@@ -31,8 +31,8 @@ namespace Pritatro.OptionSelector
         double zoomIncrement = 1.0;
 
         /// <summary>
-        /// Base parameter names. The constructor reads them unprefixed, while Pan, Tilt, Rotation
-        /// and Zoom write them with the lens prefix from GetLensWithSpace.
+        /// Base parameter names. The constructor reads them, and Pan, Tilt, Rotation and Zoom
+        /// write them, with the lens prefix from GetLensWithSpace.
         /// </summary>
         static readonly string tiltParamName = "Tilt Desired";
         static readonly string panParamName = "Pan Desired";
@@ -61,10 +61,6 @@ namespace Pritatro.OptionSelector
             fi = _fi;
             
 
-            zoom = Utils.GetParamDouble(fi, zoomParamName);
-            pan = Utils.GetParamDouble(fi, panParamName);
-            tilt = Utils.GetParamDouble(fi, tiltParamName);
-            rotation = Utils.GetParamDouble(fi, rotParamName);
 
             
             
@@ -86,16 +82,21 @@ namespace Pritatro.OptionSelector
                 cboLens.IsEnabled = false;
             }
             
+            zoom = Utils.GetParamDouble(fi, GetLensWithSpace() + zoomParamName);
+            pan = Utils.GetParamDouble(fi, GetLensWithSpace() + panParamName);
+            tilt = Utils.GetParamDouble(fi, GetLensWithSpace() + tiltParamName);
+            rotation = Utils.GetParamDouble(fi, GetLensWithSpace() + rotParamName);
+
 
             //if parameter read only, disable button
-            if (!IsParamWritable(fi, tiltParamName))
+            if (!IsParamWritable(fi, GetLensWithSpace() + tiltParamName))
             {
                 btnUp.IsEnabled = false;
                 btnDown.IsEnabled = false;
             }
 
             // A missing or read-only pan parameter disables Left and Right.
-            if (!IsParamWritable(fi, panParamName))
+            if (!IsParamWritable(fi, GetLensWithSpace() + panParamName))
             {
                 btnLeft.IsEnabled = false;
                 btnRight.IsEnabled = false;
@@ -116,7 +117,7 @@ namespace Pritatro.OptionSelector
         }
 
         /// <summary>
-        /// False when the parameter is missing or read-only. This checks the unprefixed name.
+        /// False when the parameter is missing or read-only.
         /// </summary>
         bool IsParamWritable(Element e, string name)
         {
@@ -280,7 +281,6 @@ namespace Pritatro.OptionSelector
             if (e is TaskDialogShowingEventArgs tdsea)
             {
                 tdsea.OverrideResult((int)TaskDialogResult.Ok);
-                tdsea.OverrideResult((int)TaskDialogCommonButtons.Close);
             }
             return;
         }
@@ -297,7 +297,14 @@ namespace Pritatro.OptionSelector
         private void btnRight_Click(object sender, RoutedEventArgs e)
         {
             pan = pan - Utils.DegreesToRadians(panIncrementDegrees);
+            if (pan <= 0)
+            {
+                pan = 0;
+                btnRight.IsEnabled = false;
+            }
             Pan();
+
+            txtPan.Text = Utils.RadiansToDegrees(pan).ToString();
         }
 
         /// <summary>

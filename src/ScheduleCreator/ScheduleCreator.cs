@@ -161,27 +161,32 @@ namespace Pritatro.ScheduleCreator
 
                 // Build away!!!!
                 string schedName = wpfSchedule.GetScheduleName();           // << User defined schedule
-                using (Transaction transaction = new Transaction(doc, "Create Schedule"))
+                try
                 {
-                    transaction.Start();
-                    // The chosen name comes from this same library, so the lookup finds it. If
-                    // names repeat, the first schedule is taken.
-                    ViewSchedule libraryViewSchedule = new FilteredElementCollector(libraryDoc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>().FirstOrDefault(q => q.Name == schedName);
-                    CopyPasteOptions copyPasteOptions = new CopyPasteOptions();
-                    // The copy is not allowed to rename clashing types; the handler aborts it
-                    // instead.
-                    copyPasteOptions.SetDuplicateTypeNamesHandler(new CustomCopyHandler());
-                    ElementTransformUtils.CopyElements(
-                        libraryDoc,
-                        new List<ElementId> { libraryViewSchedule.Id },
-                        doc,
-                        Transform.Identity,
-                        copyPasteOptions);
-                    transaction.Commit();
+                    using (Transaction transaction = new Transaction(doc, "Create Schedule"))
+                    {
+                        transaction.Start();
+                        // The chosen name comes from this same library, so the lookup finds it. If
+                        // names repeat, the first schedule is taken.
+                        ViewSchedule libraryViewSchedule = new FilteredElementCollector(libraryDoc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>().FirstOrDefault(q => q.Name == schedName);
+                        CopyPasteOptions copyPasteOptions = new CopyPasteOptions();
+                        // The copy is not allowed to rename clashing types; the handler aborts it
+                        // instead.
+                        copyPasteOptions.SetDuplicateTypeNamesHandler(new CustomCopyHandler());
+                        ElementTransformUtils.CopyElements(
+                            libraryDoc,
+                            new List<ElementId> { libraryViewSchedule.Id },
+                            doc,
+                            Transform.Identity,
+                            copyPasteOptions);
+                        transaction.Commit();
+                    }
                 }
-
-                // Close the library rvt
-                libraryDoc.Close();
+                finally
+                {
+                    // Close the library rvt
+                    libraryDoc.Close();
+                }
             }
 
             // Exit

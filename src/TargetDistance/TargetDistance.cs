@@ -59,14 +59,14 @@ namespace Pritatro.TargetDistance
                 TaskDialog.Show("Error", "Paramter does not exist: " + Utils.paramName_PIXEL_PER_FOOT);
                 return Result.Failed;
             }
-            // Call Dialog
-            WpfTargetDistance mf = new WpfTargetDistance(camera);
             // The dialog commits a transaction each time the distance is applied. Grouping them
             // lets Cancel roll back every change, while OK merges them into one undo step.
             using (TransactionGroup tg = new TransactionGroup(doc))
             {
                 tg.Start();
 
+                // Call Dialog
+                WpfTargetDistance mf = new WpfTargetDistance(camera);
                 if (!mf.ShowDialog().Value)
                 {
                     // Close Transaction

@@ -40,7 +40,7 @@ namespace Pritatro.TargetDistance {
             this.Width = 300;
 
             // Set TextBox Value
-            txtDistance.Text = fi.LookupParameter(Utils.paramName).AsDouble().ToString();
+            txtDistance.Text = UnitFormatUtils.Format(_doc.GetUnits(), SpecTypeId.Length, fi.LookupParameter(Utils.paramName).AsDouble(), true);
             previousValue= this.txtDistance.Text;
 
             SetPixels();
