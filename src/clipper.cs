@@ -3,7 +3,7 @@ using ClipperLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BoostAsio = System.Collections.Generic.List<System.Collections.Generic.List<ClipperLib.IntPoint>>;
+using Paths = System.Collections.Generic.List<System.Collections.Generic.List<ClipperLib.IntPoint>>;
 using Path = System.Collections.Generic.List<ClipperLib.IntPoint>;
 
 namespace Pritatro
@@ -120,7 +120,7 @@ namespace Pritatro
         /// <returns>a collection of clipper paths</returns>
         private List<List<IntPoint>> convertToClipperLoops(List<CurveLoop> loops)
         {
-            BoostAsio clipperPath = new BoostAsio();
+            Paths clipperPath = new Paths();
 
             foreach (CurveLoop curveLoop in loops)
             {
