@@ -50,7 +50,7 @@ namespace Pritatro
             Solid outSolid = null;
             // Every ordered pair of solids from different cameras is intersected, so each pair is
             // done twice (a with b, then b with a). Lenses of the same camera share Item1 and are
-            // skipped. With a single camera outSolid stays null, and the overlap region at 97 is
+            // skipped. With a single camera outSolid stays null, and the overlap region below is
             // not drawn.
             foreach (Tuple<int, Solid> one in FovSolids)
             {
@@ -301,7 +301,7 @@ namespace Pritatro
                 // If the operation fails at the original position, rotate the second solid by a small amount
                 var box = b.GetBoundingBox();
                 // Centre of b's bounding box, taken as the midpoint of the Min to Max diagonal and
-                // shifted by the box transform's origin. The rotations at 259 pivot about this
+                // shifted by the box transform's origin. The rotations below pivot about this
                 // point.
                 var c = ((Line.CreateBound(box.Min, box.Max) as Curve).Evaluate(0.5, true)).Add(box.Transform.Origin);
                 for (var rot = 0.0; rot < 0.01; rot += 0.001)
@@ -360,7 +360,7 @@ namespace Pritatro
             // 2D footprint of this lens's view.
             clipper cFov = new clipper(ExtrusionAnalyzer.Create(cameraSolid, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level.Elevation)), XYZ.BasisZ).GetExtrusionBase().GetEdgesAsCurveLoops().ToList());
             // cFov is replaced by new clipper objects later on, so this keeps the unclipped
-            // footprint. Wall openings are added back from it at 512.
+            // footprint. Wall openings are added back from it in ProcessElement.
             clipper cFovOriginal = cFov;
 
             List<HostObject> facesInFOV = GetHostObjectsInFOV(cameraInstance, cameraSolid);
@@ -477,7 +477,7 @@ namespace Pritatro
             Face down = getDownFace(GetSolids(e.get_Geometry(new Options())), transform);
             Transform linkTransform = transform;
             bool isLinked = false;
-            // The down face already carries the link transform from getDownFace at 409. Clearing
+            // The down face already carries the link transform from getDownFace. Clearing
             // it for linked elements stops GetNegativeShapeFromPoint applying it a second time.
             // Curtain walls keep the transform.
             if (e is Wall w0)
