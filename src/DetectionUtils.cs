@@ -303,7 +303,7 @@ namespace Pritatro
                 // Centre of b's bounding box, taken as the midpoint of the Min to Max diagonal and
                 // shifted by the box transform's origin. The rotations below pivot about this
                 // point.
-                var c = ((Line.CreateBound(box.Min, box.Max) as Curve).Evaluate(0.5, true)).Add(box.Transform.Origin);
+                var c = Line.CreateBound(box.Min, box.Max).Evaluate(0.5, true).Add(box.Transform.Origin);
                 for (var rot = 0.0; rot < 0.01; rot += 0.001)
                 {
                     try
@@ -476,7 +476,7 @@ namespace Pritatro
             Document doc = level.Document;
             Face down = getDownFace(GetSolids(e.get_Geometry(new Options())), transform);
             Transform linkTransform = transform;
-            bool isLinked = false;
+            bool isCurtainWall = false;
             // The down face already carries the link transform from getDownFace. Clearing
             // it for linked elements stops GetNegativeShapeFromPoint applying it a second time.
             // Curtain walls keep the transform.
@@ -484,10 +484,10 @@ namespace Pritatro
             {
                 if (w0.WallType.Kind == WallKind.Curtain)
                 {
-                    isLinked = true;
+                    isCurtainWall = true;
                 }
             }
-            if (e.Document.IsLinked && !isLinked)
+            if (e.Document.IsLinked && !isCurtainWall)
             {
                 transform = null;
             }
@@ -566,9 +566,7 @@ namespace Pritatro
 
             if (e is Wall wall2)
             {
-                List<Opening> wallOpenings = new List<Opening>();
-                var curve = ((e as Wall).Location as LocationCurve).Curve;
-                wallOpenings = new FilteredElementCollector(doc).OfClass(typeof(Opening)).Cast<Opening>().Where(q => q.Host != null && q.Host.Id == wall2.Id && q.IsRectBoundary).ToList();
+                List<Opening> wallOpenings = new FilteredElementCollector(doc).OfClass(typeof(Opening)).Cast<Opening>().Where(q => q.Host != null && q.Host.Id == wall2.Id && q.IsRectBoundary).ToList();
                 // coords[0].Z is taken as the opening top. Openings whose top is more than 2 feet
                 // above the level are skipped. Example: with the level at 0, a top at 1.5 is used
                 // and a top at 3 is skipped.
