@@ -34,7 +34,7 @@ namespace Pritatro
                 }
                 foreach (string lensName in lensNames)
                 {
-                    List<CurveLoop> loopList = impl(cameraInstance, lensName);
+                    List<CurveLoop> loopList = GetCoverageLoops(cameraInstance, lensName);
                     if (loopList == null || !loopList.Any())
                     {
                         continue;
@@ -322,7 +322,7 @@ namespace Pritatro
         }
 
 
-        private static List<CurveLoop> impl(FamilyInstance cameraInstance, string lensName)
+        private static List<CurveLoop> GetCoverageLoops(FamilyInstance cameraInstance, string lensName)
         {
 
 
