@@ -121,8 +121,8 @@ namespace Pritatro.OptionSelector
         /// </summary>
         bool IsParamWritable(Element e, string name)
         {
-            Parameter paramPan = e.LookupParameter(name);
-            if (paramPan is null || paramPan.IsReadOnly)
+            Parameter param = e.LookupParameter(name);
+            if (param is null || param.IsReadOnly)
                 return false;
             else
                 return true;
@@ -331,13 +331,13 @@ namespace Pritatro.OptionSelector
         /// </summary>
         private void SetParamDouble(FamilyInstance fi, string paramName, double d)
         {
-            Parameter paramPan = fi.LookupParameter(paramName);
-            if (paramPan is null)
+            Parameter param = fi.LookupParameter(paramName);
+            if (param is null)
                 return;
-            if (paramPan.StorageType != StorageType.Double)
+            if (param.StorageType != StorageType.Double)
                 return;
 
-            paramPan.Set(d);
+            param.Set(d);
         }
 
         private void btnUp_Click(object sender, RoutedEventArgs e)
