@@ -114,18 +114,17 @@ namespace Pritatro.TargetDistance {
             Autodesk.Revit.DB.ValueParsingOptions valueParsingOptions = new Autodesk.Revit.DB.ValueParsingOptions();
             valueParsingOptions.AllowedValues = allowed;
             double newvalue;
-            string text2;
-            if (Autodesk.Revit.DB.UnitFormatUtils.TryParse(units, Autodesk.Revit.DB.SpecTypeId.Length, textbox.Text, valueParsingOptions, out newvalue, out text2))
+            string message;
+            if (Autodesk.Revit.DB.UnitFormatUtils.TryParse(units, Autodesk.Revit.DB.SpecTypeId.Length, textbox.Text, valueParsingOptions, out newvalue, out message))
             {
-                string text = Autodesk.Revit.DB.UnitFormatUtils.Format(units, Autodesk.Revit.DB.SpecTypeId.Length, newvalue, true);
-                textbox.Text = text;
+                textbox.Text = Autodesk.Revit.DB.UnitFormatUtils.Format(units, Autodesk.Revit.DB.SpecTypeId.Length, newvalue, true);
             }
             else
             {
                 // ignore all invalid, invisible or not enabled
                 if (textbox.IsVisible && textbox.IsEnabled)
                 {
-                    Autodesk.Revit.UI.TaskDialog.Show("Error", (textbox.Tag == null ? "" : textbox.Tag.ToString()) + ": " + text2);
+                    Autodesk.Revit.UI.TaskDialog.Show("Error", (textbox.Tag == null ? "" : textbox.Tag.ToString()) + ": " + message);
                     textbox.Text = previousValue;
                     return false;
                 }
