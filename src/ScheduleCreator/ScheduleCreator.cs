@@ -74,12 +74,12 @@ namespace Pritatro.ScheduleCreator
                 List<Parameter> parameters = new List<Parameter>();
                 // Only security-device instances whose type manufacturer equals the fixed string
                 // contribute. A null manufacturer never matches.
-                foreach (FamilyInstance pointerFamily in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).OfCategory(BuiltInCategory.OST_SecurityDevices).Cast<FamilyInstance>().Where(q => q.Symbol.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER).AsString() == "Avigilon"))
+                foreach (FamilyInstance cameraInstance in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).OfCategory(BuiltInCategory.OST_SecurityDevices).Cast<FamilyInstance>().Where(q => q.Symbol.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER).AsString() == "Avigilon"))
                 {
                     // Instance and type parameters are both gathered, so the same name can appear
                     // many times. The selector is given each name only once.
-                    parameters.AddRange(GetFilteredParameters(pointerFamily));
-                    parameters.AddRange(GetFilteredParameters(pointerFamily.Symbol));
+                    parameters.AddRange(GetFilteredParameters(cameraInstance));
+                    parameters.AddRange(GetFilteredParameters(cameraInstance.Symbol));
                 }
 
                 // Parameter selector
