@@ -52,8 +52,6 @@ namespace Pritatro
         /// <returns>the converted length in milimeters</returns>
         private static Int64 convertFtToMils(double lnft)
         {
-            Int64 milimeterConvert;
-
             // Rounds half away from zero because the cast truncates toward zero. 1 ft gives 304.8
             // + 0.5 = 305.3, which casts to 305. -1 ft gives -304.8 - 0.5 = -305.3, which casts to
             // -305.
@@ -61,18 +59,14 @@ namespace Pritatro
             {
                 if (minLength > lnft) { return 0; } else
                 {
-                   milimeterConvert = (Int64)(feetToMilsConversion * lnft + 0.5);
-
-                    return milimeterConvert;
+                    return (Int64)(feetToMilsConversion * lnft + 0.5);
                 }
             } else
             {
                 if (minLength > -lnft) { return 0; }
                 else
                 {
-                    milimeterConvert = (Int64)(feetToMilsConversion * lnft - 0.5);
-
-                    return milimeterConvert;
+                    return (Int64)(feetToMilsConversion * lnft - 0.5);
                 }
             }
         }
@@ -218,10 +212,10 @@ namespace Pritatro
             c.AddPolygons(Polygons, PolyType.ptSubject);
             //sets other passed curveloops polygons to clip value
             c.AddPolygons(convertToClipperLoops(clip), PolyType.ptClip);
-            PolyTree union = new PolyTree();
-            c.Execute(ClipType.ctIntersection, union);
+            PolyTree intersection = new PolyTree();
+            c.Execute(ClipType.ctIntersection, intersection);
             
-            return convertToLoops(union);
+            return convertToLoops(intersection);
         }
 
         /// <summary>
@@ -251,9 +245,9 @@ namespace Pritatro
             c.AddPolygons(Polygons, PolyType.ptSubject);
             //sets other passed curveloops polygons to clip value
             c.AddPolygons(convertToClipperLoops(clip), PolyType.ptClip);
-            PolyTree union = new PolyTree();
-            c.Execute(ClipType.ctDifference, union);
-            return convertToLoops(union);
+            PolyTree difference = new PolyTree();
+            c.Execute(ClipType.ctDifference, difference);
+            return convertToLoops(difference);
         }
     }
 }
