@@ -215,10 +215,10 @@ namespace Pritatro
 
         private static FilledRegionType GetFilledRegionTypeCrosshatch(Document doc)
         {
-            FilledRegionType diagonal = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().FirstOrDefault(q => q.Name.ToLower().Contains("crosshatch"));
-            if (diagonal != null)
+            FilledRegionType crosshatch = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().FirstOrDefault(q => q.Name.ToLower().Contains("crosshatch"));
+            if (crosshatch != null)
             {
-                return diagonal;
+                return crosshatch;
             }
             FilledRegionType other = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().FirstOrDefault();
             return other;
