@@ -27,7 +27,7 @@ namespace Pritatro
         /// </summary>
         public class AvailabilityTrueAlways : IExternalCommandAvailability
         {
-            public bool IsCommandAvailable(UIApplication a, CategorySet b)
+            public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
             {
                 return true;
             }
